@@ -63,7 +63,7 @@ public sealed class MatchPositionCommand : IExternalCommand
 
                 qr.Width = size;
                 qr.SetLocation(p, BoxPlacement.Center);
-                QrService.SyncSheet(doc, other, ctx, verbose: false);
+                QrService.SyncSheet(doc, other, ctx, force: false);
                 moved++;
             }
 

@@ -33,7 +33,7 @@ internal static class Sync
             {
                 try
                 {
-                    var r = QrService.SyncSheet(doc, sheet, ctx, verbose: true);
+                    var r = QrService.SyncSheet(doc, sheet, ctx, force: true);
                     counts[r] = counts.ValueOrDefault(r) + 1;
                 }
                 catch (Exception ex)

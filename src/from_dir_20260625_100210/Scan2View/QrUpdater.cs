@@ -138,7 +138,7 @@ namespace Scan2View
                         if (doc.GetElement(id) is not ViewSheet sheet) continue;
                         try
                         {
-                            var outcome = QrService.SyncSheet(doc, sheet, ctx, targeted: false);
+                            var outcome = QrService.SyncSheet(doc, sheet, ctx, force: false);
                             if (outcome != SyncOutcome.Skipped && outcome != SyncOutcome.Unchanged)
                             {
                                 any = true;
