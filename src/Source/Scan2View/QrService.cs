@@ -513,10 +513,10 @@ public static class QrService
         if (x != null && x.StorageType == StorageType.Double && y != null && y.StorageType == StorageType.Double)
         {
             XYZ target = new XYZ(origin.Point.X + x.AsDouble(), origin.Point.Y + y.AsDouble(), 0);
-            XYZ current = image.GetLocation(BoxPlacement.BottomLeft);
+            XYZ current = image.GetLocation(BoxPlacement.Center);
             if (!new XYZ(current.X, current.Y, 0).IsAlmostEqualTo(target))
             {
-                image.SetLocation(target, BoxPlacement.BottomLeft);
+                image.SetLocation(target, BoxPlacement.Center);
                 changed = true;
             }
         }
