@@ -399,13 +399,13 @@ namespace Autodesk.Revit.DB
 
     public class CurveElement : Element
     {
-        /// <summary>Host side: a line drawn in a family document on a subcategory (line style).</summary>
-        public CurveElement(Document familyDocument, Curve curve, string subcategory) : base(familyDocument)
+        /// <summary>Host side: a line the family draws on a subcategory (line style), in its family document.</summary>
+        public CurveElement(Family family, Curve curve, string subcategory) : base(family.FamilyDocument)
         {
             GeometryCurve = curve;
-            LineStyle = familyDocument.StyleFor(subcategory);
-            familyDocument.OwnerFamily?.Document.StyleFor(subcategory);   // loaded with the family
-            familyDocument.Add(this, host: true);
+            LineStyle = Document.StyleFor(subcategory);
+            family.Document.StyleFor(subcategory);   // loaded into the project with the family
+            Document.Add(this, host: true);
         }
 
         public Curve GeometryCurve { get; }
@@ -416,12 +416,12 @@ namespace Autodesk.Revit.DB
     {
         private readonly IList<CurveLoop> _loops;
 
-        /// <summary>Host side: a filled region drawn in a family document on a subcategory.</summary>
-        public FilledRegion(Document familyDocument, IList<CurveLoop> boundaries, string subcategory) : base(familyDocument)
+        /// <summary>Host side: a filled region the family draws on a subcategory, in its family document.</summary>
+        public FilledRegion(Family family, IList<CurveLoop> boundaries, string subcategory) : base(family.FamilyDocument)
         {
             _loops = boundaries;
-            AddBuiltIn(BuiltInParameter.FAMILY_ELEM_SUBCATEGORY, familyDocument.StyleFor(subcategory).GraphicsStyleCategory.Id);
-            familyDocument.Add(this, host: true);
+            AddBuiltIn(BuiltInParameter.FAMILY_ELEM_SUBCATEGORY, Document.StyleFor(subcategory).GraphicsStyleCategory.Id);
+            Document.Add(this, host: true);
         }
 
         public IList<CurveLoop> GetBoundaries() => _loops;
