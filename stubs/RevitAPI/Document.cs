@@ -43,8 +43,7 @@ namespace Autodesk.Revit.DB
         public string PathName { get; }
         public string Title => PathName == "" ? "Project1" : Path.GetFileNameWithoutExtension(PathName);
         public bool IsFamilyDocument => OwnerFamily != null;
-        /// <summary>The setter is host side.</summary>
-        public bool IsReadOnly { get; set; }
+        public bool IsReadOnly => false;
         public bool IsModifiable => Active != null;
         public bool IsValidObject => !_closed;
         public ProjectInfo ProjectInformation { get; }
@@ -160,20 +159,12 @@ namespace Autodesk.Revit.DB
     public class Transaction : IDisposable
     {
         private readonly Document _doc;
-        private readonly string _name;
 
-        public Transaction(Document document, string name)
-        {
-            _doc = document;
-            _name = name;
-        }
-
-        public string GetName() => _name;
+        public Transaction(Document document, string name) { _doc = document; }
 
         public TransactionStatus Start()
         {
             if (_doc.Active != null) throw new InvalidOperationException("A transaction is already open.");
-            if (_doc.IsReadOnly) throw new InvalidOperationException("The document is read-only.");
             _doc.Active = this;
             return TransactionStatus.Started;
         }

@@ -115,7 +115,7 @@ namespace Autodesk.Revit.DB
                 ElementId => StorageType.ElementId,
                 _ => StorageType.String,
             };
-            return _own[name] = new Parameter(this, new InternalDefinition(name), type, value);
+            return _own[name] = new Parameter(this, type, value);
         }
 
         internal void AddBuiltIn(BuiltInParameter id, object value) => AddParameter(id.ToString(), value).IsReadOnly = true;
@@ -133,7 +133,7 @@ namespace Autodesk.Revit.DB
             var def = Document.ParameterBindings.BoundTo(Category, match);
             if (def == null) return null;
             if (!_shared.TryGetValue(def.GUID, out var p))
-                _shared[def.GUID] = p = new Parameter(this, def, StorageType.String, null);
+                _shared[def.GUID] = p = new Parameter(this, StorageType.String, null);
             return p;
         }
 
@@ -171,27 +171,18 @@ namespace Autodesk.Revit.DB
         public abstract string Name { get; }
     }
 
-    public class InternalDefinition : Definition
-    {
-        private readonly string _name;
-        internal InternalDefinition(string name) { _name = name; }
-        public override string Name => _name;
-    }
-
     public class Parameter
     {
         private readonly Element _owner;
         private object _value;
 
-        internal Parameter(Element owner, Definition definition, StorageType storageType, object value)
+        internal Parameter(Element owner, StorageType storageType, object value)
         {
             _owner = owner;
-            Definition = definition;
             StorageType = storageType;
             _value = value;
         }
 
-        public Definition Definition { get; }
         public StorageType StorageType { get; }
         public bool IsReadOnly { get; internal set; }
 

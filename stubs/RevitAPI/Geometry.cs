@@ -24,8 +24,6 @@ namespace Autodesk.Revit.DB
 
         public bool IsAlmostEqualTo(XYZ source) =>
             Math.Abs(X - source.X) < 1e-9 && Math.Abs(Y - source.Y) < 1e-9 && Math.Abs(Z - source.Z) < 1e-9;
-
-        public override string ToString() => $"({X}, {Y}, {Z})";
     }
 
     public class UV
@@ -140,8 +138,7 @@ namespace Autodesk.Revit.DB
     public class PolyLine : GeometryObject
     {
         private readonly IList<XYZ> _points;
-        private PolyLine(IList<XYZ> points) { _points = points; }
-        public static PolyLine Create(IList<XYZ> coordinates) => new(coordinates);
+        internal PolyLine(IList<XYZ> points) { _points = points; }
         public IList<XYZ> GetCoordinates() => _points;
     }
 

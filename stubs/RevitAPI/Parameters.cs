@@ -225,7 +225,6 @@ namespace Autodesk.Revit.DB
         internal DefinitionBindingMapIterator(List<(Definition Key, Binding Item)> entries) { _entries = entries; }
 
         public bool MoveNext() => ++_at < _entries.Count;
-        public void Reset() => _at = -1;
         public Definition Key => _entries[_at].Key;
         public object Current => _entries[_at].Item;
     }

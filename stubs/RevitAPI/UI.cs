@@ -82,7 +82,6 @@ namespace Autodesk.Revit.UI
     public class UIControlledApplication
     {
         private readonly List<string> _tabs = new();
-        private readonly List<RibbonPanel> _panels = new();
 
         /// <summary>Host side: what Revit hands an add-in named by this id in its manifest.</summary>
         public UIControlledApplication(ControlledApplication application, AddInId addInId)
@@ -108,32 +107,18 @@ namespace Autodesk.Revit.UI
         public RibbonPanel CreateRibbonPanel(string tabName, string panelName)
         {
             if (!_tabs.Contains(tabName)) throw new ArgumentException($"No tab '{tabName}'.");
-            var panel = new RibbonPanel(panelName);
-            _panels.Add(panel);
-            return panel;
+            return new RibbonPanel();
         }
     }
 
-    public class RibbonItem
-    {
-        internal RibbonItem(RibbonItemData data) { Name = data.Name; }
-        public string Name { get; }
-    }
+    public class RibbonItem { }
 
+    /// <summary>Nothing is shown: the stand-in has no ribbon to put the buttons on.</summary>
     public class RibbonPanel
     {
-        private readonly List<RibbonItem> _items = new();
+        internal RibbonPanel() { }
 
-        internal RibbonPanel(string name) { Name = name; }
-
-        public string Name { get; }
-
-        public RibbonItem AddItem(RibbonItemData itemData)
-        {
-            var item = new RibbonItem(itemData);
-            _items.Add(item);
-            return item;
-        }
+        public RibbonItem AddItem(RibbonItemData itemData) => new();
 
         public void AddSeparator() { }
 

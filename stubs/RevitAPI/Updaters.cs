@@ -9,22 +9,15 @@ namespace Autodesk.Revit.DB
 {
     public class AddInId
     {
-        private readonly Guid _guid;
-        public AddInId(Guid val) { _guid = val; }
-        public Guid GetGUID() => _guid;
+        public AddInId(Guid val) { }
     }
 
     public class UpdaterId
     {
         private readonly Guid _guid;
 
-        public UpdaterId(AddInId addInId, Guid updaterGUID)
-        {
-            AddInId = addInId;
-            _guid = updaterGUID;
-        }
+        public UpdaterId(AddInId addInId, Guid updaterGUID) { _guid = updaterGUID; }
 
-        internal AddInId AddInId { get; }
         public Guid GetGUID() => _guid;
     }
 
