@@ -33,7 +33,6 @@ namespace Autodesk.Revit.DB
         OST_ProjectInformation,
         OST_TitleBlocks,
         OST_RasterImages,
-        OST_Lines,
     }
 
     public enum BuiltInParameter { INVALID, FAMILY_ELEM_SUBCATEGORY }
