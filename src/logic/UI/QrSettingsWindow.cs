@@ -221,6 +221,12 @@ namespace Scan2View
 
             _loaded = false;
 
+            // Build() gives the preview and its warning new parents: take them from the old ones first.
+
+            ((Border)_preview.Parent).Child = null;
+
+            ((Panel)_warn.Parent).Children.Remove(_warn);
+
             Content = Build();
 
             _loaded = true;
