@@ -154,7 +154,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed }
+    public enum TransactionStatus { Started, RolledBack, Committed }
 
     public class Transaction : IDisposable
     {
@@ -270,14 +270,7 @@ namespace Autodesk.Revit.DB.Events
 {
     public class FamilyLoadedIntoDocumentEventArgs : EventArgs
     {
-        internal FamilyLoadedIntoDocumentEventArgs(Document document, string familyName)
-        {
-            Document = document;
-            FamilyName = familyName;
-        }
-
-        public Document Document { get; }
-        public string FamilyName { get; }
+        internal FamilyLoadedIntoDocumentEventArgs() { }
     }
 }
 
@@ -294,10 +287,9 @@ namespace Autodesk.Revit.ApplicationServices
 
         /// <summary>The file named by SharedParametersFilename, or null when there is none.</summary>
         public DefinitionFile OpenSharedParameterFile() =>
-            File.Exists(SharedParametersFilename) ? new DefinitionFile(SharedParametersFilename) : null;
+            File.Exists(SharedParametersFilename) ? DefinitionFile.Open(SharedParametersFilename) : null;
 
-        internal void RaiseFamilyLoaded(Document document, string familyName) =>
-            FamilyLoadedIntoDocument?.Invoke(this, new FamilyLoadedIntoDocumentEventArgs(document, familyName));
+        internal void RaiseFamilyLoaded() => FamilyLoadedIntoDocument?.Invoke(this, new FamilyLoadedIntoDocumentEventArgs());
     }
 
     public class ControlledApplication

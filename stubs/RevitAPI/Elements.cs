@@ -35,9 +35,9 @@ namespace Autodesk.Revit.DB
         OST_RasterImages,
     }
 
-    public enum BuiltInParameter { INVALID, FAMILY_ELEM_SUBCATEGORY }
+    public enum BuiltInParameter { FAMILY_ELEM_SUBCATEGORY }
 
-    public enum StorageType { None, Integer, Double, String, ElementId }
+    public enum StorageType { Integer, Double, String, ElementId }
 
     public class Category
     {
@@ -296,7 +296,7 @@ namespace Autodesk.Revit.DB
             FamilyCategory = document.CategoryOf(category);
             FamilyDocument = new Document(document.Application, name + ".rfa", this);
             document.Add(this);
-            document.Application.RaiseFamilyLoaded(document, name);
+            document.Application.RaiseFamilyLoaded();
         }
 
         public Category FamilyCategory { get; }
@@ -373,7 +373,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public enum GraphicsStyleType { Projection, Cut }
+    public enum GraphicsStyleType { Projection }
 
     public class GraphicsStyle : Element
     {

@@ -9,18 +9,13 @@ namespace Autodesk.Revit.DB
 {
     public enum BoxPlacement { TopLeft, TopRight, BottomLeft, BottomRight, Center }
 
-    public enum ImageTypeSource { Import, Link }
+    public enum ImageTypeSource { Link }
 
     public class ImageTypeOptions
     {
-        public ImageTypeOptions(string path, bool useRelativePath, ImageTypeSource sourceType)
-        {
-            Path = path;
-            SourceType = sourceType;
-        }
+        public ImageTypeOptions(string path, bool useRelativePath, ImageTypeSource sourceType) { Path = path; }
 
         public string Path { get; }
-        public ImageTypeSource SourceType { get; }
     }
 
     public class ImagePlacementOptions

@@ -1,18 +1,16 @@
 // Stand-in for Revit's API (RevitAPI.dll): Revit can't be had here. Shared parameters: the shared
-// parameter file (a plain tab-separated file of the stand-in's own), definitions, and the document's
-// binding map that makes a bound parameter show on the elements of its categories.
+// parameter file (its groups and definitions kept in memory, the file left untouched), definitions, and
+// the document's binding map that makes a bound parameter show on the elements of its categories.
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
     public class ForgeTypeId
     {
-        public ForgeTypeId(string typeId) { TypeId = typeId; }
-        public string TypeId { get; }
+        public ForgeTypeId(string typeId) { }
     }
 
     public static class SpecTypeId
@@ -30,14 +28,9 @@ namespace Autodesk.Revit.DB
 
     public class ExternalDefinitionCreationOptions
     {
-        public ExternalDefinitionCreationOptions(string name, ForgeTypeId dataType)
-        {
-            Name = name;
-            DataType = dataType;
-        }
+        public ExternalDefinitionCreationOptions(string name, ForgeTypeId dataType) { Name = name; }
 
         public string Name { get; }
-        public ForgeTypeId DataType { get; }
         public Guid GUID { get; set; } = Guid.NewGuid();
         public string Description { get; set; } = "";
         public bool UserModifiable { get; set; } = true;
@@ -45,106 +38,70 @@ namespace Autodesk.Revit.DB
 
     public class ExternalDefinition : Definition
     {
-        internal ExternalDefinition(string name, Guid guid, string dataType, string description)
+        internal ExternalDefinition(string name, Guid guid)
         {
             Name = name;
             GUID = guid;
-            DataType = dataType;
-            Description = description;
         }
 
         public override string Name { get; }
         public Guid GUID { get; }
-        public string Description { get; }
-        internal string DataType { get; }
     }
 
     /// <summary>
-    /// The shared parameter file. Lines: "GROUP name" and "PARAM group guid name type description",
-    /// tab-separated; written back whenever a group or a definition is created.
+    /// The shared parameter file. Its groups and definitions are kept in memory for the run, by the file's
+    /// path; the file itself is neither read nor written, so Revit's own file is left as it is.
     /// </summary>
     public class DefinitionFile
     {
-        internal DefinitionFile(string path)
-        {
-            Filename = path;
-            Groups = new DefinitionGroups(this);
-            foreach (var f in File.ReadAllLines(path).Select(l => l.Split('\t')))
-            {
-                if (f[0] == "GROUP") Groups.Add(f[1]);
-                else if (f[0] == "PARAM")
-                    Groups[f[1]].Definitions.Add(new ExternalDefinition(f[3], Guid.Parse(f[2]), f[4], f[5]));
-            }
-        }
+        private static readonly Dictionary<string, DefinitionFile> Opened = new();
 
-        public string Filename { get; }
-        public DefinitionGroups Groups { get; }
+        private DefinitionFile() { }
 
-        internal void Save() =>
-            File.WriteAllLines(Filename, Groups.Select(g => "GROUP\t" + g.Name).Concat(
-                Groups.SelectMany(g => g.Definitions.Select(d => string.Join("\t", "PARAM", g.Name, d.GUID, d.Name, d.DataType, d.Description)))));
+        internal static DefinitionFile Open(string path) =>
+            Opened.TryGetValue(path, out var file) ? file : Opened[path] = new DefinitionFile();
+
+        public DefinitionGroups Groups { get; } = new();
     }
 
-    public class DefinitionGroups : IEnumerable<DefinitionGroup>
+    public class DefinitionGroups
     {
-        private readonly DefinitionFile _file;
         private readonly List<DefinitionGroup> _groups = new();
 
-        internal DefinitionGroups(DefinitionFile file) { _file = file; }
+        internal DefinitionGroups() { }
 
         public DefinitionGroup this[string name] => _groups.FirstOrDefault(g => g.Name == name);
 
         public DefinitionGroup Create(string name)
         {
-            var group = Add(name);
-            _file.Save();
-            return group;
-        }
-
-        internal DefinitionGroup Add(string name)
-        {
-            var group = new DefinitionGroup(name, new Definitions(_file));
+            var group = new DefinitionGroup(name);
             _groups.Add(group);
             return group;
         }
-
-        public IEnumerator<DefinitionGroup> GetEnumerator() => _groups.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public class DefinitionGroup
     {
-        internal DefinitionGroup(string name, Definitions definitions)
-        {
-            Name = name;
-            Definitions = definitions;
-        }
+        internal DefinitionGroup(string name) { Name = name; }
 
         public string Name { get; }
-        public Definitions Definitions { get; }
+        public Definitions Definitions { get; } = new();
     }
 
-    public class Definitions : IEnumerable<ExternalDefinition>
+    public class Definitions
     {
-        private readonly DefinitionFile _file;
         private readonly List<ExternalDefinition> _definitions = new();
 
-        internal Definitions(DefinitionFile file) { _file = file; }
+        internal Definitions() { }
 
         public Definition this[string name] => _definitions.FirstOrDefault(d => d.Name == name);
 
         public Definition Create(ExternalDefinitionCreationOptions options)
         {
-            var def = new ExternalDefinition(options.Name, options.GUID, options.DataType.TypeId, options.Description);
-            Add(def);
-            _file.Save();
+            var def = new ExternalDefinition(options.Name, options.GUID);
+            _definitions.Add(def);
             return def;
         }
-
-        internal void Add(ExternalDefinition definition) => _definitions.Add(definition);
-
-        public IEnumerator<ExternalDefinition> GetEnumerator() => _definitions.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public class CategorySet : IEnumerable<Category>

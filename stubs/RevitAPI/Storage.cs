@@ -6,21 +6,19 @@ using System.Collections.Generic;
 
 namespace Autodesk.Revit.DB.ExtensibleStorage
 {
-    public enum AccessLevel { Public, Vendor, Application }
+    public enum AccessLevel { Public }
 
     public class Schema
     {
         private static readonly Dictionary<Guid, Schema> Registry = new();
 
-        internal Schema(Guid guid, string name, HashSet<string> fields)
+        internal Schema(Guid guid, HashSet<string> fields)
         {
             GUID = guid;
-            SchemaName = name;
             Fields = fields;
         }
 
         public Guid GUID { get; }
-        public string SchemaName { get; }
         internal HashSet<string> Fields { get; }
 
         public static Schema Lookup(Guid guid) => Registry.GetValueOrDefault(guid);
@@ -37,16 +35,15 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
     {
         private readonly Guid _guid;
         private readonly HashSet<string> _fields = new();
-        private string _name;
 
         public SchemaBuilder(Guid guid) { _guid = guid; }
 
-        public void SetSchemaName(string schemaName) => _name = schemaName;
+        public void SetSchemaName(string schemaName) { }
         public void SetReadAccessLevel(AccessLevel readAccessLevel) { }
         public void SetWriteAccessLevel(AccessLevel writeAccessLevel) { }
         public void AddSimpleField(string fieldName, Type fieldType) => _fields.Add(fieldName);
         public void AddArrayField(string fieldName, Type fieldType) => _fields.Add(fieldName);
-        public Schema Finish() => Schema.Register(new Schema(_guid, _name, _fields));
+        public Schema Finish() => Schema.Register(new Schema(_guid, _fields));
     }
 
     public class Entity
