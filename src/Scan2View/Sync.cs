@@ -56,8 +56,8 @@ internal static class Sync
                        $"Removed: {counts.ValueOrDefault(SyncOutcome.Removed)}\n" +
                        $"No QR: {counts.ValueOrDefault(SyncOutcome.Unchanged) + counts.ValueOrDefault(SyncOutcome.Skipped)}";
         response += ctx.Gated
-            ? "\n\nOnly sheets whose title block has a 'QR Code' parameter."
-            : "\n\nAll sheets (no title block has a 'QR Code' parameter).";
+            ? "\n\nOnly sheets whose title block has a 'QR Code' parameter or a 'QR Placeholder' box."
+            : "\n\nAll sheets (no title block has a 'QR Code' parameter or a 'QR Placeholder' box).";
         if (errors.Count > 0) response += "\n\nFailed:\n" + string.Join("\n", errors.Take(15));
         return response;
     }

@@ -35,6 +35,10 @@ public class JobTests
         Assert.Null(QrStorage.Read(m.Sheets[0]));
         Assert.Equal(0, m.QrImageTypes);
         Assert.False(QrProjectState.IsDisabled(m.Doc));
+
+        // A placeholder box gates sheets like the 'QR Code' parameter, and the summary says so.
+        var boxed = new Model(sheets: 1, draw: f => Box(f, 300, 20, 360, 60, QrService.PlaceholderSubcategory));
+        Assert.Contains("'QR Code' parameter or a 'QR Placeholder' box.", boxed.Run<UpdateAllCommand>().Said);
     }
 
     [Fact]
