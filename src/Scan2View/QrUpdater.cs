@@ -156,7 +156,7 @@ namespace Scan2View
         }
 
         public UpdaterId GetUpdaterId() => _id;
-        public ChangePriority GetChangePriority() => (ChangePriority)16;
+        public ChangePriority GetChangePriority() => ChangePriority.Annotations;
         public string GetUpdaterName() => "Scan2View";
         public string GetAdditionalInformation() => "Keeps sheet QR codes in sync with the 'QR Link' parameter.";
     }
