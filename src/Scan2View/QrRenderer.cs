@@ -29,12 +29,12 @@ namespace Scan2View
             int core = n - 8;                       // 8 = two quiet zones of 4
 
             // ---- geometry (shared by data modules, eyes and logo) -------------
-            bool Dark(int by, int cb) => by >= 0 && cb >= 0 && by < n && cb < n && m[by][cb];
+            bool Dark(int row, int col) => row >= 0 && col >= 0 && row < n && col < n && m[row][col];
 
             // Three 7x7 finder patterns: top-left, top-right, bottom-left.
-            bool InEye(int dc, int em)
+            bool InEye(int row, int col)
             {
-                int r = dc - Quiet, c = em - Quiet;
+                int r = row - Quiet, c = col - Quiet;
                 if (r < 0 || c < 0 || r >= core || c >= core) return false;
                 bool top = r < 7, left = c < 7, right = c >= core - 7, bottom = r >= core - 7;
                 return (top && left) || (top && right) || (bottom && left);
@@ -78,7 +78,7 @@ namespace Scan2View
                 dc.DrawGeometry(dark, null, modules);
 
                 // Eyes drawn whole (frame + inner ball).
-                foreach (var (r, c) in new[] { (4, 4), (4, n - 4 - 7), (n - 4 - 7, 4) })
+                foreach (var (r, c) in new[] { (Quiet, Quiet), (Quiet, n - Quiet - 7), (n - Quiet - 7, Quiet) })
                     DrawEye(dc, eyeDark, s, c * ppm, r * ppm, ppm);
 
                 if (s.HasLogo) DrawLogo(dc, s, logoStart * ppm, logoMods * ppm, ppm,
