@@ -177,7 +177,7 @@ namespace Scan2View
 
         {
 
-            var ds = (Autodesk.Revit.DB.Element)Find(doc)
+            var ds = Find(doc)
 
                 ?? Autodesk.Revit.DB.ExtensibleStorage.DataStorage.Create(doc);
 
