@@ -85,9 +85,8 @@ namespace Scan2View
                 DB.InstanceBinding binding = app.Create.NewInstanceBinding(cats);
 
                 // New parameters appear under Identity Data.
-                ForgeTypeId group0 = GroupTypeId.IdentityData;
-                if (!doc.ParameterBindings.Insert(def, binding, group0))
-                    doc.ParameterBindings.ReInsert(def, binding, group0);
+                if (!doc.ParameterBindings.Insert(def, binding, GroupTypeId.IdentityData))
+                    doc.ParameterBindings.ReInsert(def, binding, GroupTypeId.IdentityData);
             }
             finally
             {
