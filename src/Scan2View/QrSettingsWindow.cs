@@ -295,11 +295,9 @@ namespace Scan2View
 
         {
 
-            const double h = 30;
+            var swatch = new Button { Width = H, Height = H, BorderBrush = Brushes.Gray, Cursor = Cursors.Hand, ToolTip = "Pick colour" };
 
-            var swatch = new Button { Width = h, Height = h, BorderBrush = Brushes.Gray, Cursor = Cursors.Hand, ToolTip = "Pick colour" };
-
-            var hex = new TextBox { Text = get(), Width = 84, Height = h, VerticalContentAlignment = VerticalAlignment.Center, Margin = new Thickness(6, 0, 0, 0) };
+            var hex = new TextBox { Text = get(), Width = 84, Height = H, VerticalContentAlignment = VerticalAlignment.Center, Margin = new Thickness(6, 0, 0, 0) };
 
             void ShowSwatch() => swatch.Background = new SolidColorBrush(QrRenderer.ParseColor(get()) ?? Colors.Transparent);
 
@@ -355,7 +353,7 @@ namespace Scan2View
 
             var combo = new ComboBox { ItemsSource = Compat.EnumValues<T>(), SelectedItem = value,
 
-                Height = 30, Width = 160, VerticalContentAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Left };
+                Height = H, Width = 160, VerticalContentAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Left };
 
             combo.SelectionChanged += (_, _) =>
 
@@ -431,7 +429,7 @@ namespace Scan2View
 
         {
 
-            var box = new TextBox { Text = _s.SizeMm.ToString(), Width = 70, Height = 30,
+            var box = new TextBox { Text = _s.SizeMm.ToString(), Width = 70, Height = H,
 
                 VerticalContentAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Left };
 
@@ -451,7 +449,7 @@ namespace Scan2View
 
         private static Button Btn(string text, double width) => new()
 
-        { Content = text, Width = width, Height = 30, Padding = new Thickness(8, 0, 8, 0) };
+        { Content = text, Width = width, Height = H, Padding = new Thickness(8, 0, 8, 0) };
 
 
 
